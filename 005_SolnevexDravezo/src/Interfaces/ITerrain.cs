@@ -1,0 +1,12 @@
+namespace Solnevex.Dravezo.Interfaces
+{
+	using Solnevex.Graphics;
+
+    /// <summary>
+    /// Callers index Landscape as [row, column], which is [z, x].
+    /// </summary>
+    public interface ITerrain
+    {
+        MapTile[,] Landscape { get; }
+    }
+}
