@@ -2263,7 +2263,7 @@ namespace Solnevex.Dravezo
                             IsLit = isLit
                         };
 
-                        spriteTextures.Add(sprite.Identifier, sprite);
+                        spriteTextures.Add(sprite.Identifier, textureFile, sprite);
                         nextSpriteTextureId++;
                     }
                     else
@@ -2279,7 +2279,7 @@ namespace Solnevex.Dravezo
                             IsLit = isLit
                         };
 
-                        spriteTextures.Add(sprite.Identifier, sprite);
+                        spriteTextures.Add(sprite.Identifier, textureFile, sprite);
                         nextSpriteTextureId++;
                     }
                 }

@@ -1,4 +1,3 @@
-using Solnevex.Logic;
 using SlimDX;
 using SlimDX.Windows;
 using System;
@@ -46,10 +45,10 @@ namespace Solnevex.Dravezo
             DialogResult dialogResult = MessageBox.Show(parent, text, caption, MessageBoxButtons.YesNo, MessageBoxIcon.Hand);
             if (dialogResult == DialogResult.Yes)
             {
-                // Port 587 with EnableSsl starts a plain SMTP connection and then upgrades it with
-                // STARTTLS. Send blocks until the server answers, and a failure throws from inside
-                // the error handler.
-                using (SmtpClient smtpClient = new SmtpClient("smtp.gmail.com", 587))
+                // Host and port come from the mailSettings of Dravezo.exe.config. EnableSsl starts a
+                // plain SMTP connection and then upgrades it with STARTTLS. Send blocks until the
+                // server answers, and a failure throws from inside the error handler.
+                using (SmtpClient smtpClient = new SmtpClient())
                 {
                     NetworkCredential credential = new NetworkCredential("reports@mail.example", "<SMTP_PASSWORD>");
                     smtpClient.EnableSsl = true;
@@ -70,7 +69,7 @@ namespace Solnevex.Dravezo
             AppDomain.CurrentDomain.UnhandledException += OnCurrentDomainUnhandledException;
             mainWindow = new RenderForm(Application.ProductName + " " + Application.ProductVersion);
             // The shader path is relative, so it resolves against the current working directory.
-            renderer = new Renderer(mainWindow, "Assets\\Shaders");
+            renderer = new Renderer(mainWindow, "Assets/Shaders");
             // Saves go into a folder named after the product inside the user's documents folder.
             // It is created here before the game is built, because the game is given this path.
             string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), Application.ProductName);
@@ -133,7 +132,7 @@ namespace Solnevex.Dravezo
                 renderer.IsFullscreen = !renderer.IsFullscreen;
                 return;
             }
-            if (game.GameState == GameState.Game)
+            if (game.GameState == GameState.Playing)
             {
                 switch (e.KeyCode)
                 {
@@ -332,10 +331,10 @@ namespace Solnevex.Dravezo
             {
                 switch (game.GameState)
                 {
-                    case GameState.Menu:
+                    case GameState.MainMenu:
                         game.RenderMenu();
                         break;
-                    case GameState.Game:
+                    case GameState.Playing:
                         // The game advances at most once per second whatever the frame rate.
                         // Restart is called before Update, so the time Update takes counts toward
                         // the next interval.

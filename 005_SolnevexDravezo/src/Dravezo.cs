@@ -3,7 +3,6 @@ namespace Solnevex.Dravezo
     using System;
     using System.Collections.Generic;
     using System.Drawing;
-	using Solnevex.Graphics;
     using Solnevex.Dravezo.Interfaces;
     using Solnevex.Utilities;
     using SlimDX;

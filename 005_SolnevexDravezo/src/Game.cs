@@ -96,7 +96,7 @@ namespace Solnevex.Dravezo {
             this.renderer = renderer;
             this.saveGameFolder = saveFolderPath;
             this.GameState = GameState.MainMenu;
-            userInterface = new UserInterface(window, @"Assets\UserInterface", "mainmenu.html", saveFolderPath);
+            userInterface = new UserInterface(window, @"Assets/UserInterface", "mainmenu.html", saveFolderPath);
             userInterface.ButtonClick += new JSCallback(OnUserInterfaceButtonClick);
         }
 
@@ -356,7 +356,7 @@ namespace Solnevex.Dravezo {
                     // of the map.
                     wrappedCellPosition = Wrap(cellPosition, map.Size);
 
-                    MapTile tile = (MapTile)(map.Terrain.Landscape[(int)wrappedCellPosition.Z, (int)wrappedCellPosition.X] & 0x3FFF);
+                    MapTile tile = (MapTile)((ushort)map.Terrain.Landscape[(int)wrappedCellPosition.Z, (int)wrappedCellPosition.X] & 0x3FFF);
                     float height = 0;
                     if(tile == MapTile.Rock || tile == MapTile.Wall) {
                         height = 1;
@@ -395,7 +395,7 @@ namespace Solnevex.Dravezo {
 
         private void CreateNewHero(string name, Vector3 position, ITerrain map) {
 
-            ulong spritePlayer = renderer.CreateSprite(@"Assets\Textures\player.png", true);
+            ulong spritePlayer = renderer.CreateSprite(@"Assets/Textures/player.png", true);
 
             player = new Player(name, spritePlayer, position, new MapKey(MapType.Wilderness, 42));
         }
@@ -404,7 +404,7 @@ namespace Solnevex.Dravezo {
             MapKey mapKey = new MapKey(MapType.Wilderness, 42);
             Map map = GetMap(mapKey);
 
-            ulong spritePlayer = renderer.CreateSprite(@"Assets\Textures\player.png", true);
+            ulong spritePlayer = renderer.CreateSprite(@"Assets/Textures/player.png", true);
 
             player = new Player(name, spritePlayer, map.PlayerSpawnPoint, mapKey);
         }
@@ -480,7 +480,7 @@ namespace Solnevex.Dravezo {
 
             // Restore the player's sprite and move the player off blocked tiles.
             if(player.GeneralStats.Health >= 0) {
-                const string playerPath = @"Assets\Textures\player.png";
+                const string playerPath = @"Assets/Textures/player.png";
                 player.Sprite = renderer.CreateSprite(playerPath, true);
                 while(IsTileBlocked(maps[player.Map].Terrain, player.Position)) {
                     player.Position = new Vector3(player.Position.X + random.Next(3) - 1, 0, player.Position.Z + random.Next(3) - 1);
@@ -1101,10 +1101,10 @@ namespace Solnevex.Dravezo {
 
         private void LoadTerrainAssets(string folder) {
 
-            string textureFolder = Path.Combine(folder, @"Textures\Terrain");
+            string textureFolder = Path.Combine(folder, @"Textures/Terrain");
             landSprites = new ulong[9];
             ulong sprite = renderer.CreateSprite(Path.Combine(textureFolder, "empty.png"), true);
-            landSprites[(int)MapTile.Invalid] = sprite;
+            landSprites[(int)MapTile.Empty] = sprite;
             sprite = renderer.CreateSprite(Path.Combine(textureFolder, "grass.png"), true);
             landSprites[(int)MapTile.Grass] = sprite;
             sprite = renderer.CreateSprite(Path.Combine(textureFolder, "rock.png"), true);
@@ -1123,13 +1123,13 @@ namespace Solnevex.Dravezo {
             landSprites[(int)MapTile.Dungeon] = sprite;
 
             // Load and build shaders.
-            string shaderFile = Path.Combine(folder, @"Shaders\terrain.fx");
+            string shaderFile = Path.Combine(folder, @"Shaders/terrain.fx");
             terrainVertexShader = renderer.LoadVertexShader(shaderFile, typeof(TerrainVertex), "VShader");
             terrainPixelShader = renderer.LoadPixelShader(shaderFile, "PShader");
         }
 
         private void LoadItemAssets(string folder) {
-            itemSprite = renderer.CreateSprite(Path.Combine(folder, @"Textures\loot.png"), true);
+            itemSprite = renderer.CreateSprite(Path.Combine(folder, @"Textures/loot.png"), true);
 
             string itemDataPath = Path.Combine(folder, "items.dat");
             if(File.Exists(itemDataPath) == true) {
@@ -1203,25 +1203,25 @@ namespace Solnevex.Dravezo {
         }
 
         public static bool IsOutdoor(ITerrain terrain, Vector3 position) {
-            if((terrain.Landscape[(int)position.Z, (int)position.X] & 0x4000) == 0x4000) {
+            if(((ushort)terrain.Landscape[(int)position.Z, (int)position.X] & 0x4000) == 0x4000) {
                 return true;
             }
             return false;
         }
 
         public static bool IsOutdoor(ITerrain terrain, float x, float z) {
-            if((terrain.Landscape[(int)z, (int)x] & 0x4000) == 0x4000) {
+            if(((ushort)terrain.Landscape[(int)z, (int)x] & 0x4000) == 0x4000) {
                 return true;
             }
             return false;
         }
 
         public static bool IsStairsDown(ITerrain terrain, float x, float y) {
-            return ((terrain.Landscape[(int)y, (int)x] & 0x3FFF) == (ushort)MapTile.StairsDown) ? true : false;
+            return (((ushort)terrain.Landscape[(int)y, (int)x] & 0x3FFF) == (ushort)MapTile.StairsDown) ? true : false;
         }
 
         public static bool IsStairsUp(ITerrain terrain, float x, float y) {
-            return ((terrain.Landscape[(int)y, (int)x] & 0x3FFF) == (ushort)MapTile.StairsUp) ? true : false;
+            return (((ushort)terrain.Landscape[(int)y, (int)x] & 0x3FFF) == (ushort)MapTile.StairsUp) ? true : false;
         }
 
         #region Wrap Functions
@@ -1260,14 +1260,14 @@ namespace Solnevex.Dravezo {
         #region Collision Tests
 
         public static bool IsTileBlocked(ITerrain terrain, Vector3 position) {
-            if((terrain.Landscape[(int)position.Z, (int)position.X] & 0x8000) == 0x8000) {
+            if(((ushort)terrain.Landscape[(int)position.Z, (int)position.X] & 0x8000) == 0x8000) {
                 return true;
             }
             return false;
         }
 
         public static bool IsTileBlocked(ITerrain terrain, float x, float z) {
-            if((terrain.Landscape[(int)z, (int)x] & 0x8000) == 0x8000) {
+            if(((ushort)terrain.Landscape[(int)z, (int)x] & 0x8000) == 0x8000) {
                 return true;
             }
             return false;

@@ -118,7 +118,7 @@ namespace Solnevex.Dravezo
                     int r = random.Next(100);
                     if (r < 50)
                     {
-                        landscape[z, x] = MapTile.WallLeft;
+                        landscape[z, x] = MapTile.Blocked | MapTile.Wall;
                     } else
                     {
                         landscape[z, x] = MapTile.Dungeon;
@@ -148,7 +148,7 @@ namespace Solnevex.Dravezo
                         // Cells are updated in place, so later cells see the values already
                         // changed in the same pass.
                         if (count > 5) {
-                            landscape[z, x] = MapTile.WallLeft;
+                            landscape[z, x] = MapTile.Blocked | MapTile.Wall;
                         } else if (count < 4)
                         {
                             landscape[z, x] = MapTile.Dungeon;

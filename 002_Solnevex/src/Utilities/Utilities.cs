@@ -45,7 +45,7 @@ namespace Solnevex.Utilities
             state[0] = seed;
 
             for (uint i = 1; i < 624; ++i)
-                state[i] = 1812433253 * ((state[i - 1] ^ (state[i - 1] >> 30)) + i);
+                state[i] = 1812433253 * (state[i - 1] ^ (state[i - 1] >> 30)) + i;
         }
 
 

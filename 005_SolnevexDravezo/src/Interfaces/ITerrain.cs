@@ -1,6 +1,5 @@
 namespace Solnevex.Dravezo.Interfaces
 {
-	using Solnevex.Graphics;
 
     /// <summary>
     /// Callers index Landscape as [row, column], which is [z, x].
