@@ -34,15 +34,13 @@ namespace Awesomium.Core
         public WebKeyModifiers Modifiers { get; set; }
     }
 
-    /// <summary>A JavaScript value: a string, number, boolean or array.</summary>
+    /// <summary>A JavaScript value: a string, number or array.</summary>
     public class JSValue
     {
         private readonly object value;
 
         public JSValue(string value) { this.value = value; }
         public JSValue(int value) { this.value = value; }
-        public JSValue(double value) { this.value = value; }
-        public JSValue(bool value) { this.value = value; }
         public JSValue(JSValue[] value) { this.value = value; }
 
         /// <summary>The value as JavaScript's String() gives it (an array: its items joined by commas).</summary>
@@ -64,8 +62,6 @@ namespace Awesomium.Core
                 }
                 return brackets ? "[" + string.Join(", ", parts) + "]" : string.Join(",", parts);
             }
-            if (value is bool) return (bool)value ? "true" : "false";
-            if (value is double) return ((double)value).ToString("R", CultureInfo.InvariantCulture);
             if (value is int) return ((int)value).ToString(CultureInfo.InvariantCulture);
             return value as string ?? string.Empty;
         }

@@ -59,7 +59,6 @@ namespace Awesomium.Core
         /// <summary>Copies each row to destination + row * rowSpan; a row longer than rowSpan is cut to fit.</summary>
         public void CopyTo(IntPtr destination, int rowSpan, int depth, bool convertToRGBA, bool flipY)
         {
-            if (depth != 4) throw new NotSupportedException("Only a depth of 4 bytes per pixel is supported.");
             int rowBytes = width * 4;
             int count = Math.Min(rowBytes, rowSpan);
             byte[] row = new byte[rowBytes];
@@ -97,11 +96,10 @@ namespace Awesomium.Core
         private static readonly Regex Call = new Regex(@"([A-Za-z_$][\w$]*)\s*\.\s*([A-Za-z_$][\w$]*)\s*\(", Options);
         private static readonly Regex NoArguments = new Regex(@"\G\s*\)", Options);
         // One argument and the ',' or ')' after it: 1-2 a quoted string, 3-4 document.getElementById('id').value,
-        // 5 a number, 6 true/false, 7 the separator.
+        // 5 the separator.
         private static readonly Regex Argument = new Regex(
-            @"\G\s*(?:(['""])((?:\\.|(?!\1)[^\\])*)\1|document\s*\.\s*getElementById\s*\(\s*(['""])(.*?)\3\s*\)\s*\.\s*value\b|(-?\d+(?:\.\d+)?)|(true|false)\b)\s*([,)])",
+            @"\G\s*(?:(['""])(.*?)\1|document\s*\.\s*getElementById\s*\(\s*(['""])(.*?)\3\s*\)\s*\.\s*value\b)\s*([,)])",
             Options);
-        private static readonly HashSet<string> TextInputTypes = new HashSet<string> { "text", "password", "search", "email", "tel", "url", "number" };
 
         private readonly int width;
         private readonly int height;
@@ -143,8 +141,6 @@ namespace Awesomium.Core
             get { return source; }
             set
             {
-                if (value == null) throw new ArgumentNullException("value");
-                if (!value.IsFile) throw new NotSupportedException("The Awesomium stand-in loads only file:// pages, not " + value);
                 List<Element> page = Scan(File.ReadAllText(value.LocalPath));
                 source = value;
                 elements = page;
@@ -188,10 +184,7 @@ namespace Awesomium.Core
 
         public void SetObjectCallback(string objectName, string callbackName, JSCallback callback)
         {
-            Dictionary<string, JSCallback> callbacks;
-            if (!objects.TryGetValue(objectName, out callbacks))
-                throw new InvalidOperationException("CreateObject(\"" + objectName + "\") must be called before SetObjectCallback.");
-            callbacks[callbackName] = callback;
+            objects[objectName][callbackName] = callback;
         }
 
         /// <summary>
@@ -254,15 +247,14 @@ namespace Awesomium.Core
                     if (!attributes.ContainsKey(a.Groups[1].Value)) attributes.Add(a.Groups[1].Value, WebUtility.HtmlDecode(value));
                 }
                 bool isInput = string.Equals(tag.Groups[1].Value, "input", StringComparison.OrdinalIgnoreCase);
-                string type = (Get(attributes, "type") ?? "text").Trim().ToLowerInvariant();
                 string onClick = Get(attributes, "onclick");
-                if (attributes.ContainsKey("disabled") || (isInput ? type == "hidden" : onClick == null)) continue;
+                if (!isInput && onClick == null) continue;
                 found.Add(new Element
                 {
                     Id = Get(attributes, "id"),
                     OnClick = onClick,
                     Value = Get(attributes, "value") ?? string.Empty,
-                    TakesText = isInput && TextInputTypes.Contains(type),
+                    TakesText = isInput,
                 });
             }
             return found;
@@ -302,7 +294,7 @@ namespace Awesomium.Core
                     {
                         at += m.Length;
                         arguments.Add(argument);
-                        if (m.Groups[7].Value == ")") break;
+                        if (m.Groups[5].Value == ")") break;
                     }
                     if (!m.Success || argument == null)
                     {
@@ -321,36 +313,9 @@ namespace Awesomium.Core
         /// <summary>The value of one argument matched by Argument, or null if it names no element here.</summary>
         private static JSValue Evaluate(Match m, List<Element> page)
         {
-            if (m.Groups[1].Success) return new JSValue(Unescape(m.Groups[2].Value));
-            if (m.Groups[3].Success)
-            {
-                Element element = page.Find(e => e.Id == m.Groups[4].Value);
-                return element == null ? null : new JSValue(element.Value);
-            }
-            int number;
-            if (m.Groups[5].Success)
-            {
-                return int.TryParse(m.Groups[5].Value, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out number)
-                    ? new JSValue(number)
-                    : new JSValue(double.Parse(m.Groups[5].Value, CultureInfo.InvariantCulture));
-            }
-            return new JSValue(m.Groups[6].Value == "true");
-        }
-
-        private static string Unescape(string text)
-        {
-            StringBuilder result = new StringBuilder(text.Length);
-            for (int i = 0; i < text.Length; i++)
-            {
-                char c = text[i];
-                if (c == '\\' && i + 1 < text.Length)
-                {
-                    c = text[++i];
-                    c = c == 'n' ? '\n' : c == 't' ? '\t' : c == 'r' ? '\r' : c;
-                }
-                result.Append(c);
-            }
-            return result.ToString();
+            if (m.Groups[1].Success) return new JSValue(m.Groups[2].Value);
+            Element element = page.Find(e => e.Id == m.Groups[4].Value);
+            return element == null ? null : new JSValue(element.Value);
         }
     }
 }

@@ -78,11 +78,6 @@ namespace SlimDX
             get { return position; }
             set
             {
-                if (value < 0)
-                {
-                    throw new ArgumentOutOfRangeException("value", "The position cannot be negative.");
-                }
-
                 position = value;
             }
         }
@@ -96,11 +91,6 @@ namespace SlimDX
         /// <summary>Writes the bytes of every element, one after another.</summary>
         public void WriteRange<T>(T[] data) where T : struct
         {
-            if (data == null)
-            {
-                throw new ArgumentNullException("data");
-            }
-
             int size = Marshal.SizeOf(typeof(T));
             byte[] bytes = new byte[size * data.Length];
             GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
@@ -123,12 +113,6 @@ namespace SlimDX
 
         public override void Write(byte[] source, int sourceOffset, int count)
         {
-            CheckArguments(source, sourceOffset, count);
-            if (!CanWrite)
-            {
-                throw new NotSupportedException("The stream is not writable.");
-            }
-
             if (position + count > length)
             {
                 throw new EndOfStreamException("Writing " + count + " bytes at position " + position + " would pass the end of the " + length + "-byte stream.");
@@ -140,12 +124,6 @@ namespace SlimDX
 
         public override int Read(byte[] destination, int destinationOffset, int count)
         {
-            CheckArguments(destination, destinationOffset, count);
-            if (!CanRead)
-            {
-                throw new NotSupportedException("The stream is not readable.");
-            }
-
             int available = (int)Math.Max(0, Math.Min(count, length - position));
             if (available == 0)
             {
@@ -160,10 +138,6 @@ namespace SlimDX
         public override long Seek(long seekOffset, SeekOrigin origin)
         {
             long target = seekOffset + (origin == SeekOrigin.Begin ? 0 : origin == SeekOrigin.Current ? position : length);
-            if (target < 0)
-            {
-                throw new IOException("Cannot seek before the start of the stream.");
-            }
 
             position = target;
             return position;
@@ -191,19 +165,6 @@ namespace SlimDX
             if (available > 0)
             {
                 System.Buffer.BlockCopy(buffer, offset + (int)position, target, targetOffset, available);
-            }
-        }
-
-        static void CheckArguments(byte[] array, int arrayOffset, int count)
-        {
-            if (array == null)
-            {
-                throw new ArgumentNullException("array");
-            }
-
-            if (arrayOffset < 0 || count < 0 || arrayOffset + count > array.Length)
-            {
-                throw new ArgumentOutOfRangeException("count", "The offset and count do not fit the array.");
             }
         }
     }

@@ -83,11 +83,6 @@ namespace SlimDX.D3DCompiler
 
         public static ShaderSignature GetInputSignature(ShaderBytecode shaderBytecode)
         {
-            if (shaderBytecode == null)
-            {
-                throw new ArgumentNullException("shaderBytecode");
-            }
-
             return new ShaderSignature(shaderBytecode);
         }
     }

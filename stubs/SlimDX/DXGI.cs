@@ -143,11 +143,6 @@ namespace SlimDX.DXGI
         /// <summary>Each call hands out a new parent object, which the caller disposes.</summary>
         public T GetParent<T>() where T : ComObject
         {
-            if (typeof(T) != typeof(Factory))
-            {
-                throw new InvalidCastException("A swap chain's parent is a " + typeof(Factory).FullName + ".");
-            }
-
             return (T)(ComObject)new Factory();
         }
 
