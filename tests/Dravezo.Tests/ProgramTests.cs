@@ -87,7 +87,7 @@ namespace Dravezo.Tests
             {
                 window = Command("xdotool", "search --onlyvisible --name \"^" + title + "$\"").Split('\n').FirstOrDefault(line => line.Length > 0);
                 return window != null;
-            }, "the window " + title + " after\n" + Output + string.Join("|", Command("xdotool", "search --name .").Split('\n').Where(w => w.Length > 0).Select(w => Command("xdotool", "getwindowname " + w))));
+            }, "the window " + title);
             return window;
         }
 
@@ -101,16 +101,16 @@ namespace Dravezo.Tests
 
         public void WaitForOutput(string text)
         {
-            Wait(() => Output.Contains(text), text + " in\n" + Output);
+            Wait(() => Output.Contains(text), text);
         }
 
-        public static void Wait(Func<bool> until, string what, int seconds = 60)
+        public void Wait(Func<bool> until, string what)
         {
             Stopwatch stopwatch = Stopwatch.StartNew();
             while (!until())
             {
-                if (stopwatch.Elapsed.TotalSeconds > seconds)
-                    throw new TimeoutException("Waited in vain for " + what);
+                if (stopwatch.Elapsed.TotalSeconds > 60)
+                    throw new TimeoutException("Waited in vain for " + what + "; the programs printed:\n" + Output);
                 Thread.Sleep(200);
             }
         }
@@ -152,7 +152,7 @@ namespace Dravezo.Tests
                 desktop.Keys(window, "w alt+Return");
                 desktop.WaitForOutput("IsFullScreen = False");
                 int ticks = desktop.Output.Split('\n').Count(line => line.StartsWith("SetDateTime("));
-                Desktop.Wait(() => desktop.Output.Split('\n').Count(line => line.StartsWith("SetDateTime(")) > ticks + 1, "the clock to tick");
+                desktop.Wait(() => desktop.Output.Split('\n').Count(line => line.StartsWith("SetDateTime(")) > ticks + 1, "the clock to tick");
 
                 desktop.Command("wmctrl", "-c \"" + Title + "\"");
                 Assert.True(desktop.Program.WaitForExit(30000));
@@ -214,7 +214,7 @@ namespace Dravezo.Tests
                     desktop.Run(empty);
                     desktop.Keys(desktop.Window(Title + ": System.IO.FileNotFoundException"), "Return");
                     desktop.Keys(desktop.Window(Title), "Return");
-                    Desktop.Wait(() => Directory.GetFiles(mails, "*.eml").Length > 0, "the mail");
+                    desktop.Wait(() => Directory.GetFiles(mails, "*.eml").Length > 0, "the mail");
                     string body = File.ReadAllText(Directory.GetFiles(mails, "*.body.txt").Single());
                     Assert.Contains("System.IO.FileNotFoundException: Shader file not found", body);
                     Assert.Contains("Solnevex.Dravezo.Renderer", body);
