@@ -19,7 +19,7 @@ namespace Solnevex.Dravezo
     
     public static InputElement[] Elements {
       get {
-        return new InputElement[] {new InputElement( "POSITION", 0, SlimDX.DXGI.Format.R32G32B32_Float , 0 ), new InputElement( "POSITION", 1, SlimDX.DXGI.Format.R32G32B32A32_Float, 0 )};
+        return new InputElement[] {new InputElement( "POSITION", 0, SlimDX.DXGI.Format.R32G32B32_Float , 0 ), new InputElement( "COLOR", 0, SlimDX.DXGI.Format.R32G32B32A32_Float, 0 )};
       }
       
     }

@@ -367,6 +367,7 @@ namespace Solnevex.Dravezo
                         stencilDepthDescription.DepthComparison = Comparison.LessEqual;
                         stencilDepthDescription.IsStencilEnabled = true;
                         stencilDepthDescription.StencilWriteMask = 0xFF;
+                        stencilDepthDescription.StencilReadMask = 0xFF;
                         // Front faces of the light sphere: depth is tested but never written, and
                         // where the sphere lies behind the stored scene depth, the depth test
                         // fails and the stencil is incremented, saturating at 255 instead of
@@ -1291,6 +1292,7 @@ namespace Solnevex.Dravezo
                     matrixData.Write<MatrixBuffer>(matrixBuffer);
                     matrixData.Position = 0;
                     device.ImmediateContext.UpdateSubresource(new DataBox(0, 0, matrixData), matrixConstantBuffer, 0);
+                    matrixData.Dispose();
 
                     ColourBuffer colourData = lightingBuffer;
 
@@ -1953,6 +1955,7 @@ namespace Solnevex.Dravezo
             matrixData.Write<MatrixBuffer>(matrixBuffer);
             matrixData.Position = 0;
             device.ImmediateContext.UpdateSubresource(new DataBox(0, 0, matrixData), matrixConstantBuffer, 0);
+            matrixData.Dispose();
 
             ColourBuffer colourData = unlitBuffer;
      
@@ -2314,6 +2317,7 @@ namespace Solnevex.Dravezo
             matrixData.Write<MatrixBuffer>(matrixBuffer);
             matrixData.Position = 0;
             device.ImmediateContext.UpdateSubresource(new DataBox(0, 0, matrixData), matrixConstantBuffer, 0);
+            matrixData.Dispose();
 
             foreach (KeyValuePair<UInt64, List<QueuedSprite>> spriteBatch in spriteQueue)
             {
@@ -2382,6 +2386,7 @@ namespace Solnevex.Dravezo
                         matrixData.Write<ColourBuffer>(colour);
                         matrixData.Position = 0;
                         device.ImmediateContext.UpdateSubresource(new DataBox(0, 0, matrixData), colourConstantBuffer, 0);
+                        matrixData.Dispose();
 
                         device.ImmediateContext.VertexShader.SetConstantBuffer(matrixConstantBuffer, 0);
                         device.ImmediateContext.PixelShader.SetConstantBuffer(colourConstantBuffer, 1);

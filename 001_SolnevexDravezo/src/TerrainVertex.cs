@@ -27,8 +27,8 @@ namespace Solnevex.Dravezo
       get {
         var elements = new InputElement[4];
         elements[ 0 ] = new SlimDX.Direct3D11.InputElement( "POSITION", 0, Format.R32G32B32_Float, 0 );
-        elements[ 1 ] = new SlimDX.Direct3D11.InputElement( "NORMAL", 0, Format.R32G32B32_Float, sizeof (float) * 3 );
-        elements[ 2 ] = new SlimDX.Direct3D11.InputElement( "TEXCOORD", 0, Format.R32G32_Float, sizeof (float) * 6 );
+        elements[ 1 ] = new SlimDX.Direct3D11.InputElement( "NORMAL", 0, Format.R32G32B32_Float, sizeof (float) * 3, 0 );
+        elements[ 2 ] = new SlimDX.Direct3D11.InputElement( "TEXCOORD", 0, Format.R32G32_Float, sizeof (float) * 6, 0 );
         // Read from vertex buffer slot 1 at offset 0, advancing once per instance, so instance
         // data needs its own bound buffer.
         elements[ 3 ] = new SlimDX.Direct3D11.InputElement( "INSTANCEPOSITION", 0, Format.R32G32B32_Float, 0, 1, InputClassification.PerInstanceData, 1 );

@@ -48,8 +48,8 @@ namespace Solnevex.Dravezo
                 WebCore.Initialize(config);
             }
 
-            // this view makes stuff rendered to a buffer.
-            webView = WebCore.CreateWebView(window.ClientSize.Width, window.ClientSize.Height);
+            // this view makes stuff rendered to a buffer, as large as the bitmap it is copied to.
+            webView = WebCore.CreateWebView(800, 600);
             WebView.FlushAlpha = false;
             WebView.IsTransparent = true;
 

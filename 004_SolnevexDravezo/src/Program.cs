@@ -32,7 +32,7 @@ namespace Solnevex.Dravezo
         public static void ReportException(Exception exception)
         {
             Form parent = null;
-            if (!mainWindow.IsDisposed && mainWindow.IsHandleCreated)
+            if (mainWindow != null && !mainWindow.IsDisposed && mainWindow.IsHandleCreated)
                 parent = mainWindow;
             string productName = Application.ProductName;
             string productVersion = Application.ProductVersion;
@@ -47,14 +47,21 @@ namespace Solnevex.Dravezo
             {
                 // Host and port come from the mailSettings of Dravezo.exe.config. EnableSsl starts a
                 // plain SMTP connection and then upgrades it with STARTTLS. Send blocks until the
-                // server answers, and a failure throws from inside the error handler.
+                // server answers, and a failure is shown instead of the thanks.
                 using (SmtpClient smtpClient = new SmtpClient())
                 {
                     NetworkCredential credential = new NetworkCredential("reports@mail.example", "<SMTP_PASSWORD>");
                     smtpClient.EnableSsl = true;
                     smtpClient.Credentials = credential;
-                    smtpClient.Send("sender@mail.example", "reports@mail.example", caption, exception.ToString());
-                    MessageBox.Show(parent, "The error report was sent successfully, thank you.", fullName);
+                    try
+                    {
+                        smtpClient.Send("sender@mail.example", "reports@mail.example", caption, exception.ToString());
+                        MessageBox.Show(parent, "The error report was sent successfully, thank you.", fullName);
+                    }
+                    catch (SmtpException smtpException)
+                    {
+                        MessageBox.Show(parent, "The error report could not be sent: " + smtpException.Message, fullName);
+                    }
                 }
             }
         }

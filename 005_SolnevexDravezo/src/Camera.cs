@@ -61,9 +61,8 @@ namespace Solnevex.Dravezo
         {
             SlimDX.Vector3 camera = new SlimDX.Vector3(position.X, position.Y, position.Z);
             SlimDX.Vector3 target = new SlimDX.Vector3(this.target.X, this.target.Y, this.target.Z);
-            // The up vector is tilted halfway between Y and Z, so it is never parallel to a view
-            // direction along plain X or plain Y.
-            viewMatrix = SlimDX.Matrix.LookAtLH(camera, target, SlimDX.Vector3.Normalize(new SlimDX.Vector3(0, 1, 1)));
+            // Y is up, so any view that is not straight up or down stays level.
+            viewMatrix = SlimDX.Matrix.LookAtLH(camera, target, new SlimDX.Vector3(0, 1, 0));
         }
     }
 }

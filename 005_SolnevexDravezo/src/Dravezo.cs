@@ -221,9 +221,13 @@ namespace Solnevex.Dravezo
                 // will be read transposed on non-symmetric layouts.
                 if ((landscape[z, x] & MapTile.Blocked) == 0)
                 {
-                    // A tile already holding stairs is skipped so two transitions never share one
-                    // position.
-                    if (!Game.IsStairsDown(this, x, z))
+                    // A tile within two tiles of stairs is skipped, so two transitions never share
+                    // one position and a new entrance's walls and path never cover earlier stairs.
+                    bool nearStairs = false;
+                    for (int dz = -2; dz <= 2; dz++)
+                        for (int dx = -2; dx <= 2; dx++)
+                            nearStairs |= Game.IsStairsDown(this, Game.Wrap(x + dx, this.size), Game.Wrap(z + dz, this.size));
+                    if (!nearStairs)
                     {
                         // Direction 0 to 3 selects which side the path leaves from: 0 is +z, 1 is
                         // +x, 2 is -z, 3 is -x.
@@ -350,10 +354,9 @@ namespace Solnevex.Dravezo
                 {
                     case 0:
                         // A cave entrance has no walls; instead a straight grass path is cut
-                        // outward until it meets a tile that is already plain Outdoor | Grass. If
-                        // the whole row or column contains no such tile this loop never ends,
-                        // because the coordinate keeps wrapping around the map.
-                        while (this.landscape[(int)Game.Wrap(z + 1, this.size), (int)Game.Wrap(x, this.size)] != (MapTile.Outdoor | MapTile.Grass))
+                        // outward until it meets a tile that is already plain Outdoor | Grass, or
+                        // stairs, at the latest its own after wrapping around the map.
+                        while (this.landscape[(int)Game.Wrap(z + 1, this.size), (int)Game.Wrap(x, this.size)] != (MapTile.Outdoor | MapTile.Grass) && !Game.IsStairsDown(this, Game.Wrap(x, this.size), Game.Wrap(z + 1, this.size)))
                         {
                             this.landscape[(int)Game.Wrap(z + 1, this.size), (int)Game.Wrap(x, this.size)] = MapTile.Outdoor | MapTile.Grass;
                             // Moving z lets the loop test the next tile outward; the parameters
@@ -363,7 +366,7 @@ namespace Solnevex.Dravezo
                         break;
 
                     case 1:
-                        while (this.landscape[(int)Game.Wrap(z, this.size), (int)Game.Wrap(x + 1, this.size)] != (MapTile.Outdoor | MapTile.Grass))
+                        while (this.landscape[(int)Game.Wrap(z, this.size), (int)Game.Wrap(x + 1, this.size)] != (MapTile.Outdoor | MapTile.Grass) && !Game.IsStairsDown(this, Game.Wrap(x + 1, this.size), Game.Wrap(z, this.size)))
                         {
                             this.landscape[(int)Game.Wrap(z, this.size), (int)Game.Wrap(x + 1, this.size)] = MapTile.Outdoor | MapTile.Grass;
                             x++;
@@ -372,7 +375,7 @@ namespace Solnevex.Dravezo
                         break;
 
                     case 2:
-                        while (this.landscape[(int)Game.Wrap(z - 1, this.size), (int)Game.Wrap(x, this.size)] != (MapTile.Outdoor | MapTile.Grass))
+                        while (this.landscape[(int)Game.Wrap(z - 1, this.size), (int)Game.Wrap(x, this.size)] != (MapTile.Outdoor | MapTile.Grass) && !Game.IsStairsDown(this, Game.Wrap(x, this.size), Game.Wrap(z - 1, this.size)))
                         {
                             this.landscape[(int)Game.Wrap(z - 1, this.size), (int)Game.Wrap(x, this.size)] = MapTile.Outdoor | MapTile.Grass;
                             z--;
@@ -380,7 +383,7 @@ namespace Solnevex.Dravezo
                         break;
 
                     case 3:
-                        while (this.landscape[(int)Game.Wrap(z, this.size), (int)Game.Wrap(x - 1, this.size)] != (MapTile.Outdoor | MapTile.Grass))
+                        while (this.landscape[(int)Game.Wrap(z, this.size), (int)Game.Wrap(x - 1, this.size)] != (MapTile.Outdoor | MapTile.Grass) && !Game.IsStairsDown(this, Game.Wrap(x - 1, this.size), Game.Wrap(z, this.size)))
                         {
                             this.landscape[(int)Game.Wrap(z, this.size), (int)Game.Wrap(x - 1, this.size)] = MapTile.Outdoor | MapTile.Grass;
                             x--;

@@ -21,9 +21,8 @@ namespace Solnevex.Dravezo
         public void SavePlayer(Player record)
         {
             string playerFile = Path.Combine(folder, PlayerFileName);
-            // File.OpenWrite does not truncate the file. A shorter save leaves the old trailing
-            // bytes in place.
-            using (FileStream stream = File.OpenWrite(playerFile)) {
+            // File.Create truncates the file, so a shorter save leaves no old trailing bytes.
+            using (FileStream stream = File.Create(playerFile)) {
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.Serialize(stream, record);
             }
@@ -54,7 +53,7 @@ namespace Solnevex.Dravezo
             return result;
         }
 
-        private sealed class PlayerBinder : SerializationBinder
+        internal sealed class PlayerBinder : SerializationBinder
         {
             private static readonly Assembly[] AllowedAssemblies =
             {
@@ -93,9 +92,9 @@ namespace Solnevex.Dravezo
                     }
                     return type.GetGenericArguments().All(IsAllowed);
                 }
-                // Primitives and string are always allowed. Other types must come from one of the
-                // listed assemblies.
-                return type.IsPrimitive || type == typeof(string) || AllowedAssemblies.Contains(type.Assembly);
+                // Primitives, string and DateTime are always allowed. Other types must come from one
+                // of the listed assemblies.
+                return type.IsPrimitive || type == typeof(string) || type == typeof(DateTime) || AllowedAssemblies.Contains(type.Assembly);
             }
         }
     }

@@ -565,7 +565,7 @@ namespace Solnevex.Dravezo {
             LevelUp();
 
             // Spawn some more mobiles.
-            for ( int i = 0; i < random.Next(4); ++i )
+            for ( int i = 0, count = random.Next(4); i < count; ++i )
                 SpawnMobile(map);
         }
 
@@ -904,6 +904,8 @@ namespace Solnevex.Dravezo {
             using(FileStream stream = File.OpenRead(path)) {
                 try {
                     BinaryFormatter formatter = new BinaryFormatter();
+                    // The binder lets only the save's own types be created.
+                    formatter.Binder = new FileManager.PlayerBinder();
                     if(LoadFileHeader(stream, formatter) == false) {
                         return false;
                     }
@@ -1383,8 +1385,9 @@ namespace Solnevex.Dravezo {
         private void RunAI(Map map, Mobile mobile) {
             Vector3 distance = mobile.Position - player.Position;
             Vector3 position = mobile.Position;
-            if(mobile.InCombat == false) {
-                // Run AI that does nothing but move around a bit.
+            if(mobile.InCombat == false || map != maps[player.Map]) {
+                // Run AI that does nothing but move around a bit; a mobile on another map than the
+                // player's cannot reach him.
                 switch(random.Next(5)) {
                     case 0:
                         Move(map, ref position, 0, 1);
@@ -1405,24 +1408,24 @@ namespace Solnevex.Dravezo {
                     // Within normal attack range.
                     Attack(mobile, player);
                 } else {
-                    // Calculate move direction.
+                    // Calculate move direction. Only a move blocked by a wall tries the other axis.
                     int movementX = -Math.Sign(distance.X);
                     int movementZ = -Math.Sign(distance.Z);
                     if(Math.Abs(distance.X) > Math.Abs(distance.Z)) {
-                        if(Move(map, ref position, movementX, 0) != 0) {
+                        if(Move(map, ref position, movementX, 0) == ulong.MaxValue - 1) {
                             Move(map, ref position, 0, movementZ);
                         }
                     } else if(Math.Abs(distance.X) < Math.Abs(distance.Z)) {
-                        if(Move(map, ref position, 0, movementZ) != 0) {
+                        if(Move(map, ref position, 0, movementZ) == ulong.MaxValue - 1) {
                             Move(map, ref position, movementX, 0);
                         }
                     } else {
                         if(random.Next(2) == 0) {
-                            if(Move(map, ref position, movementX, 0) != 0) {
+                            if(Move(map, ref position, movementX, 0) == ulong.MaxValue - 1) {
                                 Move(map, ref position, 0, movementZ);
                             }
                         } else {
-                            if(Move(map, ref position, 0, movementZ) != 0) {
+                            if(Move(map, ref position, 0, movementZ) == ulong.MaxValue - 1) {
                                 Move(map, ref position, movementX, 0);
                             }
                         }

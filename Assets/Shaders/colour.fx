@@ -1,4 +1,4 @@
-// colour: flat coloured geometry (ColourVertex: POSITION0 position, POSITION1 colour).
+// colour: flat coloured geometry (ColourVertex: POSITION0 position, COLOR0 colour).
 cbuffer MatrixBuffer : register(b0)
 {
     float4x4 World;
@@ -18,7 +18,7 @@ cbuffer ColourBuffer : register(b1)
 struct VIn
 {
     float3 Position : POSITION0;
-    float4 Colour : POSITION1;
+    float4 Colour : COLOR0;
 };
 
 struct VOut

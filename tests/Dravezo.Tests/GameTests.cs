@@ -118,7 +118,7 @@ namespace Dravezo.Tests
                 scene.Game.MovePlayer(1, 0);
                 Save saved = scene.Saved();
                 Assert.Equal(here, saved.Player.Position);
-                Assert.DoesNotContain(saved.Mobiles, mobile => mobile.Identifier == 1);
+                Assert.DoesNotContain(saved.Mobiles, mobile => mobile.Position.Equals(new Vector3(here.X + 1, 0, here.Z)));
                 ItemRecord loot = saved.Items.Single();
                 Assert.Equal((ItemType)Gold, loot.Item);
                 Assert.Equal(new Vector3(here.X + 1, 0, here.Z), loot.Position);
@@ -144,15 +144,21 @@ namespace Dravezo.Tests
             Vector3 beside = new Vector3(stairs.Position.X, 0, stairs.Position.Z + 1);
             Map dungeon = new Map();
             Game.GenerateTerrain(dungeon, MapType.Dungeon, 65, stairs.Map.Seed, Save.Wilderness, stairs.Position);
+            Vector3 up = dungeon.PlayerSpawnPoint;
+            // A mobile in combat up in the wilderness, where his place below would be there.
+            Vector3 above = World.Find(world, (x, z) => Math.Abs(x - up.X) <= 1 && Math.Abs(z - up.Z) <= 1 && World.Open(world, x, z));
             using (Scene scene = new Scene())
             {
-                scene.Continue(new Save(Save.Hero("Fay", beside)));
+                Save save = new Save(Save.Hero("Fay", beside));
+                save.Mobiles.Add(Save.Mobile(1, MobileType.Wolf, above, 9, 100, 9, true));
+                scene.Continue(save);
 
                 scene.Game.MovePlayer(0, -1);
+                scene.Game.Update();
                 Save saved = scene.Saved();
                 Assert.Equal(stairs.Map, saved.Player.Map);
-                Vector3 up = dungeon.PlayerSpawnPoint;
                 Assert.Equal(up, saved.Player.Position);
+                Assert.Equal(4, saved.Player.GeneralStats.Health);
                 Assert.True(Game.IsStairsUp(dungeon.Terrain, up.X, up.Z));
                 scene.Game.RenderGame();
                 Assert.Equal(new Vector4(0, 0, 0, 0), scene.Renderer.Ambient);

@@ -204,13 +204,19 @@ namespace Dravezo.Tests
         {
             using (Desktop desktop = new Desktop())
             {
+                // With no mail server, the failure is shown and the program ends.
+                string empty = Directory.CreateDirectory(Path.Combine(desktop.Home, "empty")).FullName;
+                desktop.Run(empty);
+                desktop.Keys(desktop.Window(Title + ": System.IO.FileNotFoundException"), "Return");
+                desktop.Keys(desktop.Window(Title), "Return");
+                Assert.True(desktop.Program.WaitForExit(30000));
+
                 string mails = Directory.CreateDirectory(Path.Combine(desktop.Home, "mails")).FullName;
                 string start = Path.GetFullPath(Path.Combine(Scene.Bin, "../../../../../stubs/mail/start.sh"));
                 Dictionary<string, string> environment = new Dictionary<string, string> { { "MAIL_STUB_DIR", mails }, { "MAIL_STUB_STATE", Path.Combine(desktop.Home, "mail") } };
                 Assert.True(desktop.Start("sh", "\"" + start + "\"", desktop.Home, environment).WaitForExit(60000));
                 try
                 {
-                    string empty = Directory.CreateDirectory(Path.Combine(desktop.Home, "empty")).FullName;
                     desktop.Run(empty);
                     desktop.Keys(desktop.Window(Title + ": System.IO.FileNotFoundException"), "Return");
                     desktop.Keys(desktop.Window(Title), "Return");

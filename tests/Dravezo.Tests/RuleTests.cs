@@ -65,36 +65,53 @@ namespace Dravezo.Tests
                 scene.Continue(new Save(Save.Hero("Max", here)) { Version = 2 });
                 Assert.Equal("Hero", scene.Saved().Player.Name);
             }
-            using (Scene scene = new Scene())
-            {
-                Player old = Save.Hero("Ned", here);
-                old.GeneralStats.MaxHealth = 0;
-                old.MeleeStats.BaseAttack = 0;
-                old.MeleeStats.Attack = 3;
-                old.Weapon = (ItemType)1;
-                Save save = new Save(old);
-                save.Write(scene.SaveFolder);
-                // A block this version does not read is skipped up to the next block.
-                byte[] rest = File.ReadAllBytes(Path.Combine(scene.SaveFolder, "save.dat"));
-                using (FileStream stream = File.Create(Path.Combine(scene.SaveFolder, "save.dat")))
+            // A block this version does not read is skipped up to the next block, but a type that
+            // no save holds is not created at all.
+            foreach (object map in new object[] { "a map", new Version(1, 0) })
+                using (Scene scene = new Scene())
                 {
-                    BinaryFormatter formatter = new BinaryFormatter();
-                    formatter.Serialize(stream, Save.Block(0));
-                    formatter.Serialize(stream, 1u);
-                    formatter.Serialize(stream, Save.Block(6));
-                    formatter.Serialize(stream, "a map");
-                    using (MemoryStream original = new MemoryStream(rest))
+                    Player old = Save.Hero("Ned", here);
+                    old.GeneralStats.MaxHealth = 0;
+                    old.MeleeStats.BaseAttack = 0;
+                    old.MeleeStats.Attack = 3;
+                    old.Weapon = (ItemType)1;
+                    Save save = new Save(old);
+                    save.Write(scene.SaveFolder);
+                    byte[] rest = File.ReadAllBytes(Path.Combine(scene.SaveFolder, "save.dat"));
+                    using (FileStream stream = File.Create(Path.Combine(scene.SaveFolder, "save.dat")))
                     {
-                        formatter.Deserialize(original);
-                        formatter.Deserialize(original);
-                        original.CopyTo(stream);
+                        BinaryFormatter formatter = new BinaryFormatter();
+                        formatter.Serialize(stream, Save.Block(0));
+                        formatter.Serialize(stream, 1u);
+                        formatter.Serialize(stream, Save.Block(6));
+                        formatter.Serialize(stream, map);
+                        using (MemoryStream original = new MemoryStream(rest))
+                        {
+                            formatter.Deserialize(original);
+                            formatter.Deserialize(original);
+                            original.CopyTo(stream);
+                        }
                     }
+                    scene.Continue();
+                    Player loaded = scene.Saved().Player;
+                    if (map is Version)
+                    {
+                        Assert.Equal("Hero", loaded.Name);
+                        continue;
+                    }
+                    Assert.Equal("Ned", loaded.Name);
+                    Assert.Equal(4, loaded.GeneralStats.MaxHealth);
+                    Assert.Equal(1, loaded.MeleeStats.BaseAttack);
                 }
-                scene.Continue();
-                Player loaded = scene.Saved().Player;
-                Assert.Equal("Ned", loaded.Name);
-                Assert.Equal(4, loaded.GeneralStats.MaxHealth);
-                Assert.Equal(1, loaded.MeleeStats.BaseAttack);
+        }
+
+        [Fact]
+        public void TheCameraKeepsYUpForAnyViewThatIsNotStraightUpOrDown()
+        {
+            foreach (Camera camera in new[] { new Camera(0, 0, 0, 1, 0, 0), new Camera(0, 0, 0, 0, 1, 1) })
+            {
+                Assert.Equal(0, camera.ViewMatrix.M21, 5);
+                Assert.True(camera.ViewMatrix.M22 > 0);
             }
         }
 
@@ -120,6 +137,7 @@ namespace Dravezo.Tests
             Assert.Subset(kinds.ToHashSet(), new[] { MapTile.Water, MapTile.Grass, MapTile.Rock, MapTile.Snow, MapTile.Wall, MapTile.StairsDown }.ToHashSet());
             Assert.Contains(world.Stairs, s => s.Map.Type == MapType.Cave);
             Vector3[] entrances = world.Stairs.Select(s => s.Position).ToArray();
+            Assert.All(entrances, e => Assert.True(Game.IsStairsDown(world.Terrain, e.X, e.Z)));
             for (int z = 0; z < 1025; z++)
                 for (int x = 0; x < 1025; x++)
                     if (Game.IsStairsDown(world.Terrain, x, z))
@@ -177,6 +195,11 @@ namespace Dravezo.Tests
                 renderer.DirectionalLight(new Vector3(0, 10, 0), new Vector3(1, 1, 1));
                 Assert.Equal(new Vector4(0, -1, 0, 0), renderer.LightPosition);
                 Assert.True(renderer.EndScene(new byte[800 * 600 * 4]));
+
+                // Each vertex is read from slot 0 at its field's offset, the colour as a colour.
+                Assert.Equal(new[] { 12, 24 }, TerrainVertex.Elements.Skip(1).Take(2).Select(e => e.AlignedByteOffset));
+                Assert.Equal(new[] { 0, 0, 0, 1 }, TerrainVertex.Elements.Select(e => e.Slot));
+                Assert.Equal(new[] { "POSITION", "COLOR" }, ColourVertex.Elements.Select(e => e.SemanticName));
             }
         }
     }
