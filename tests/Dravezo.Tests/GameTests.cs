@@ -145,7 +145,7 @@ namespace Dravezo.Tests
             Map dungeon = new Map();
             Game.GenerateTerrain(dungeon, MapType.Dungeon, 65, stairs.Map.Seed, Save.Wilderness, stairs.Position);
             Vector3 up = dungeon.PlayerSpawnPoint;
-            // A mobile in combat up in the wilderness, where his place below would be there.
+            // A wolf in combat in the wilderness, on the tiles beside where the hero will stand below.
             Vector3 above = World.Find(world, (x, z) => Math.Abs(x - up.X) <= 1 && Math.Abs(z - up.Z) <= 1 && World.Open(world, x, z));
             using (Scene scene = new Scene())
             {
