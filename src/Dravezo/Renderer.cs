@@ -1301,47 +1301,47 @@ namespace Solnevex.Dravezo
                     // copy into place.
                     TerrainVertex[] vertices =
                     {
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
 
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, 1.0f) },
 
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(-1.0f, 0.0f, 0.0f) },
 
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(1.0f, 0.0f, 0.0f) },
 
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, 0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 1.0f, 0.0f) },
 
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
-                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, -0.5f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) }
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, 0.5f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(-0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) },
+                        new TerrainVertex() { Position = new Vector3(0.5f, -0.5f, -0.5f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, -1.0f, 0.0f) }
                     };
 
                     using (DataStream vertexBuffer = new DataStream(TerrainVertex.Size * 36, true, true))
@@ -1433,12 +1433,12 @@ namespace Solnevex.Dravezo
 
             TerrainVertex[] vertices =
             {					
-					new TerrainVertex() { Position = new Vector3(-1.0f, -1.0f, 1.0f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-					new TerrainVertex() { Position = new Vector3(-1.0f, 1.0f, 1.0f), TexureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-					new TerrainVertex() { Position = new Vector3(1.0f, 1.0f, 1.0f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-					new TerrainVertex() { Position = new Vector3(1.0f, 1.0f, 1.0f), TexureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-					new TerrainVertex() { Position = new Vector3(1.0f, -1.0f, 1.0f), TexureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
-					new TerrainVertex() { Position = new Vector3(-1.0f, -1.0f, 1.0f), TexureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+					new TerrainVertex() { Position = new Vector3(-1.0f, -1.0f, 1.0f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+					new TerrainVertex() { Position = new Vector3(-1.0f, 1.0f, 1.0f), TextureCoordinate = new Vector2(0.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+					new TerrainVertex() { Position = new Vector3(1.0f, 1.0f, 1.0f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+					new TerrainVertex() { Position = new Vector3(1.0f, 1.0f, 1.0f), TextureCoordinate = new Vector2(1.0f, 0.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+					new TerrainVertex() { Position = new Vector3(1.0f, -1.0f, 1.0f), TextureCoordinate = new Vector2(1.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
+					new TerrainVertex() { Position = new Vector3(-1.0f, -1.0f, 1.0f), TextureCoordinate = new Vector2(0.0f, 1.0f), Normal = new Vector3(0.0f, 0.0f, -1.0f) },
                 };
 
             using (DataStream vertexBuffer = new DataStream(TerrainVertex.Size * 6, true, true))
@@ -1966,12 +1966,12 @@ namespace Solnevex.Dravezo
             // = 1 sits at y = 0, the bottom, which puts the bitmap's first row at the top.
             TextureVertex[] vertices =
             {
-                new TextureVertex() { Position = new Vector3(0.0f, 0.0f, 1.0f), TexureCoordinate = new Vector2(0.0f, 1.0f) },
-                new TextureVertex() { Position = new Vector3(0.0f, windowHeight, 1.0f), TexureCoordinate = new Vector2(0.0f, 0.0f) },
-                new TextureVertex() { Position = new Vector3(windowWidth, windowHeight, 1.0f), TexureCoordinate = new Vector2(1.0f, 0.0f) },
-                new TextureVertex() { Position = new Vector3(windowWidth, windowHeight, 1.0f), TexureCoordinate = new Vector2(1.0f, 0.0f) },
-                new TextureVertex() { Position = new Vector3(windowWidth, 0.0f, 1.0f), TexureCoordinate = new Vector2(1.0f, 1.0f) },
-                new TextureVertex() { Position = new Vector3(0.0f, 0.0f, 1.0f), TexureCoordinate = new Vector2(0.0f, 1.0f) }
+                new TextureVertex() { Position = new Vector3(0.0f, 0.0f, 1.0f), TextureCoordinate = new Vector2(0.0f, 1.0f) },
+                new TextureVertex() { Position = new Vector3(0.0f, windowHeight, 1.0f), TextureCoordinate = new Vector2(0.0f, 0.0f) },
+                new TextureVertex() { Position = new Vector3(windowWidth, windowHeight, 1.0f), TextureCoordinate = new Vector2(1.0f, 0.0f) },
+                new TextureVertex() { Position = new Vector3(windowWidth, windowHeight, 1.0f), TextureCoordinate = new Vector2(1.0f, 0.0f) },
+                new TextureVertex() { Position = new Vector3(windowWidth, 0.0f, 1.0f), TextureCoordinate = new Vector2(1.0f, 1.0f) },
+                new TextureVertex() { Position = new Vector3(0.0f, 0.0f, 1.0f), TextureCoordinate = new Vector2(0.0f, 1.0f) }
             };
 
             using (DataStream vertexBuffer = new DataStream(TextureVertex.Size * 6, true, true))
@@ -2155,7 +2155,7 @@ namespace Solnevex.Dravezo
                 {
                     // On a unit sphere the position is also the outward normal. The texture
                     // coordinate is left at zero.
-                    vertexData.Write<TerrainVertex>(new TerrainVertex() { Position = vertex, Normal = vertex.Normalise(), TexureCoordinate = new Vector2(0, 0) });
+                    vertexData.Write<TerrainVertex>(new TerrainVertex() { Position = vertex, Normal = vertex.Normalise(), TextureCoordinate = new Vector2(0, 0) });
                 }
 
                 vertexData.Position = 0;
@@ -2347,12 +2347,12 @@ namespace Solnevex.Dravezo
 
                             // With y pointing up, the bottom edge takes v + height, so the texture
                             // is not drawn upside down.
-                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X, sprite.Y, sprite.Z), TexureCoordinate = new Vector2(sprite.TextureU, sprite.TextureV + sprite.TextureH) });
-                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X, sprite.Y + sprite.Height, sprite.Z), TexureCoordinate = new Vector2(sprite.TextureU, sprite.TextureV) });
-                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X + sprite.Width, sprite.Y + sprite.Height, sprite.Z), TexureCoordinate = new Vector2(sprite.TextureU + sprite.TextureW, sprite.TextureV) });
-                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X + sprite.Width, sprite.Y + sprite.Height, sprite.Z), TexureCoordinate = new Vector2(sprite.TextureU + sprite.TextureW, sprite.TextureV) });
-                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X + sprite.Width, sprite.Y, sprite.Z), TexureCoordinate = new Vector2(sprite.TextureU + sprite.TextureW, sprite.TextureV + sprite.TextureH) });
-                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X, sprite.Y, sprite.Z), TexureCoordinate = new Vector2(sprite.TextureU, sprite.TextureV + sprite.TextureH) });
+                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X, sprite.Y, sprite.Z), TextureCoordinate = new Vector2(sprite.TextureU, sprite.TextureV + sprite.TextureH) });
+                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X, sprite.Y + sprite.Height, sprite.Z), TextureCoordinate = new Vector2(sprite.TextureU, sprite.TextureV) });
+                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X + sprite.Width, sprite.Y + sprite.Height, sprite.Z), TextureCoordinate = new Vector2(sprite.TextureU + sprite.TextureW, sprite.TextureV) });
+                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X + sprite.Width, sprite.Y + sprite.Height, sprite.Z), TextureCoordinate = new Vector2(sprite.TextureU + sprite.TextureW, sprite.TextureV) });
+                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X + sprite.Width, sprite.Y, sprite.Z), TextureCoordinate = new Vector2(sprite.TextureU + sprite.TextureW, sprite.TextureV + sprite.TextureH) });
+                            vertexBuffer.Write<TextureVertex>(new TextureVertex() { Position = new Vector3(sprite.X, sprite.Y, sprite.Z), TextureCoordinate = new Vector2(sprite.TextureU, sprite.TextureV + sprite.TextureH) });
                         }
 
                         vertexBuffer.Position = 0;

@@ -31,10 +31,10 @@ namespace Solnevex.Dravezo
     public struct TextureVertex
     {
         public Vector3 Position;
-        public Vector2 TexureCoordinate;
+        public Vector2 TextureCoordinate;
 
         /// <summary>
-        /// 20 bytes is Position (3 floats, 12 bytes) plus TexureCoordinate (2 floats, 8 bytes).
+        /// 20 bytes is Position (3 floats, 12 bytes) plus TextureCoordinate (2 floats, 8 bytes).
         /// Change it whenever a field is added or resized.
         /// </summary>
         public static int Size { get { return 20; } }

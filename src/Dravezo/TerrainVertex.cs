@@ -15,7 +15,7 @@ namespace Solnevex.Dravezo
   {
     public Vector3 Position;
     public Vector3 Normal;
-    public Vector2 TexureCoordinate;
+    public Vector2 TextureCoordinate;
 
     public static int Size {
       // Eight floats: 3 position + 3 normal + 2 texcoord = 32 bytes.
