@@ -256,7 +256,7 @@ namespace Solnevex.Dravezo {
         }
 
         private void RenderGeometry(Map map) {
-            renderer.SetDeferreredRenderTargets();
+            renderer.SetDeferredRenderTargets();
             renderer.ClearGeometryBuffer();
 
             SetRenderingMatrices(window.ClientSize.Width, window.ClientSize.Height, new Vector3(player.Position.X, 0, player.Position.Z));

@@ -16,7 +16,7 @@ namespace Solnevex.Dravezo
         void BeginScene();
         bool EndScene(byte[] userInterfaceBitmap);
         void Flush();
-        void SetDeferreredRenderTargets();
+        void SetDeferredRenderTargets();
         void SetAccumulationRenderTargets();
         void ClearGeometryBuffer();
         void PointLight(Vector3 position, Vector3 colour, float range);

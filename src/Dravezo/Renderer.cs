@@ -219,7 +219,7 @@ namespace Solnevex.Dravezo
         /// <summary>
         /// Sets the output merger state for the deferred renderer.
         /// </summary>
-        public void SetDeferreredRenderTargets()
+        public void SetDeferredRenderTargets()
         {
             device.ImmediateContext.OutputMerger.SetTargets(deferredDepthView, geometryBuffers);
             device.ImmediateContext.OutputMerger.BlendState = null;
@@ -258,7 +258,7 @@ namespace Solnevex.Dravezo
             }
 
             // The clear quad writes to whatever targets are bound. When called from
-            // SetDeferreredRenderTargets, these are the three geometry buffers.
+            // SetDeferredRenderTargets, these are the three geometry buffers.
             RenderQuad();
 
             // Depth is cleared to 1.0, the far plane, and stencil to 0, the starting value the
@@ -267,7 +267,7 @@ namespace Solnevex.Dravezo
             device.ImmediateContext.ClearRenderTargetView(accumulationBuffers[0], new Color4(0.0f, 0.0f, 0.0f, 0.0f));
             device.ImmediateContext.ClearRenderTargetView(accumulationBuffers[1], new Color4(0.0f, 0.0f, 0.0f, 0.0f));
 
-            // The shaders saved on entry are restored, so SetDeferreredRenderTargets leaves the
+            // The shaders saved on entry are restored, so SetDeferredRenderTargets leaves the
             // geometry buffer shaders active. If none were set yet, the identifiers are
             // UInt64.MaxValue and SetShaders returns false.
             SetShaders(currentVertexShaderId, currentPixelShaderId);
@@ -1114,7 +1114,7 @@ namespace Solnevex.Dravezo
             device.ImmediateContext.ClearRenderTargetView(renderView, clearColour);
             device.ImmediateContext.ClearDepthStencilView(depthStencilView, DepthStencilClearFlags.Depth | DepthStencilClearFlags.Stencil, 1.0f, 0);
 
-            SetDeferreredRenderTargets();
+            SetDeferredRenderTargets();
             ClearGeometryBuffer();
 
             // Ends with the back buffer and main depth buffer bound.
