@@ -356,7 +356,7 @@ namespace Solnevex.Dravezo {
                     // of the map.
                     wrappedCellPosition = Wrap(cellPosition, map.Size);
 
-                    MapTile tile = (MapTile)((ushort)map.Terrain.Landscape[(int)wrappedCellPosition.Z, (int)wrappedCellPosition.X] & 0x3FFF);
+                    MapTile tile = map.Terrain.Landscape[(int)wrappedCellPosition.Z, (int)wrappedCellPosition.X] & MapTile.Mask;
                     float height = 0;
                     if(tile == MapTile.Rock || tile == MapTile.Wall) {
                         height = 1;
@@ -1104,7 +1104,7 @@ namespace Solnevex.Dravezo {
         private void LoadTerrainAssets(string folder) {
 
             string textureFolder = Path.Combine(folder, @"Textures/Terrain");
-            landSprites = new ulong[9];
+            landSprites = new ulong[(int)MapTile.TileCount];
             ulong sprite = renderer.CreateSprite(Path.Combine(textureFolder, "empty.png"), true);
             landSprites[(int)MapTile.Empty] = sprite;
             sprite = renderer.CreateSprite(Path.Combine(textureFolder, "grass.png"), true);
@@ -1205,25 +1205,25 @@ namespace Solnevex.Dravezo {
         }
 
         public static bool IsOutdoor(ITerrain terrain, Vector3 position) {
-            if(((ushort)terrain.Landscape[(int)position.Z, (int)position.X] & 0x4000) == 0x4000) {
+            if((terrain.Landscape[(int)position.Z, (int)position.X] & MapTile.Outdoor) == MapTile.Outdoor) {
                 return true;
             }
             return false;
         }
 
         public static bool IsOutdoor(ITerrain terrain, float x, float z) {
-            if(((ushort)terrain.Landscape[(int)z, (int)x] & 0x4000) == 0x4000) {
+            if((terrain.Landscape[(int)z, (int)x] & MapTile.Outdoor) == MapTile.Outdoor) {
                 return true;
             }
             return false;
         }
 
         public static bool IsStairsDown(ITerrain terrain, float x, float y) {
-            return (((ushort)terrain.Landscape[(int)y, (int)x] & 0x3FFF) == (ushort)MapTile.StairsDown) ? true : false;
+            return (terrain.Landscape[(int)y, (int)x] & MapTile.Mask) == MapTile.StairsDown;
         }
 
         public static bool IsStairsUp(ITerrain terrain, float x, float y) {
-            return (((ushort)terrain.Landscape[(int)y, (int)x] & 0x3FFF) == (ushort)MapTile.StairsUp) ? true : false;
+            return (terrain.Landscape[(int)y, (int)x] & MapTile.Mask) == MapTile.StairsUp;
         }
 
         #region Wrap Functions
@@ -1262,14 +1262,14 @@ namespace Solnevex.Dravezo {
         #region Collision Tests
 
         public static bool IsTileBlocked(ITerrain terrain, Vector3 position) {
-            if(((ushort)terrain.Landscape[(int)position.Z, (int)position.X] & 0x8000) == 0x8000) {
+            if((terrain.Landscape[(int)position.Z, (int)position.X] & MapTile.Blocked) == MapTile.Blocked) {
                 return true;
             }
             return false;
         }
 
         public static bool IsTileBlocked(ITerrain terrain, float x, float z) {
-            if(((ushort)terrain.Landscape[(int)z, (int)x] & 0x8000) == 0x8000) {
+            if((terrain.Landscape[(int)z, (int)x] & MapTile.Blocked) == MapTile.Blocked) {
                 return true;
             }
             return false;
