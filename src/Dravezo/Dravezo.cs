@@ -210,12 +210,12 @@ namespace Solnevex.Dravezo
             int placementAttempts = 0;
             // One entrance is wanted per unit of map size, so a 64 map aims for 64 entrances,
             // limited by the Size * Size attempt cap shared with failed picks.
-            int featureCount = (int)this.size;
+            int featureCount = this.size;
 
             while (featureCount > 0 && placementAttempts < (this.size * this.size))
             {
-                int x = random.Next((int)size);
-                int z = random.Next((int)size);
+                int x = random.Next(size);
+                int z = random.Next(size);
 
                 // Landscape is indexed [z, x], row first; keep this order in every access or tiles
                 // will be read transposed on non-symmetric layouts.
@@ -401,7 +401,7 @@ namespace Solnevex.Dravezo
             int x, y;
             // Roughness scales with map size, so a 64 map uses 16. This is well above the 0 to 1
             // range named on Generate, giving strong displacement that Rectify then clamps.
-            double roughness = (double)this.size / 4.0;
+            double roughness = this.size / 4.0;
 
             // The height field is one larger than the map in each direction, and only the first
             // size rows and columns are read below.
@@ -416,7 +416,7 @@ namespace Solnevex.Dravezo
                     // Heights in 0 to 1 are scaled to 0 to 127, so a height of 0.5 gives 63.5,
                     // which is grass. Values below 30 become water, 100 up to 119.99 become rock,
                     // and 120 up to 127 become snow.
-                    double height = landscape[y, x] * (double)127;
+                    double height = landscape[y, x] * 127;
 
                     MapTile tile;
                     if (height < WaterHeight)
