@@ -659,7 +659,7 @@ namespace Solnevex.Dravezo {
             if(userInterface != null) {
                 WebKeyboardEvent webKeyboardEvent = new WebKeyboardEvent();
                 webKeyboardEvent.Type = WebKeyType.KeyDown;
-                webKeyboardEvent.VirtualKeyCode = (Keys)e.KeyCode;
+                webKeyboardEvent.VirtualKeyCode = e.KeyCode;
                 webKeyboardEvent.NativeKeyCode = (int)MapVirtualKey((uint)webKeyboardEvent.VirtualKeyCode, 0);
                 webKeyboardEvent.IsSystemKey = false;
                 webKeyboardEvent.Modifiers = WebKeyModifiers.None;
@@ -672,7 +672,7 @@ namespace Solnevex.Dravezo {
             if(userInterface != null) {
                 WebKeyboardEvent webKeyboardEvent = new WebKeyboardEvent();
                 webKeyboardEvent.Type = WebKeyType.KeyUp;
-                webKeyboardEvent.VirtualKeyCode = (Keys)e.KeyCode;
+                webKeyboardEvent.VirtualKeyCode = e.KeyCode;
                 webKeyboardEvent.NativeKeyCode = (int)MapVirtualKey((uint)webKeyboardEvent.VirtualKeyCode, 0);
                 webKeyboardEvent.IsSystemKey = false;
                 webKeyboardEvent.Modifiers = WebKeyModifiers.None;
