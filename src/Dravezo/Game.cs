@@ -1105,24 +1105,15 @@ namespace Solnevex.Dravezo {
 
             string textureFolder = Path.Combine(folder, @"Textures/Terrain");
             landSprites = new ulong[(int)MapTile.TileCount];
-            ulong sprite = renderer.CreateSprite(Path.Combine(textureFolder, "empty.png"), true);
-            landSprites[(int)MapTile.Empty] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "grass.png"), true);
-            landSprites[(int)MapTile.Grass] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "rock.png"), true);
-            landSprites[(int)MapTile.Rock] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "snow.png"), true);
-            landSprites[(int)MapTile.Snow] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "wall.png"), true);
-            landSprites[(int)MapTile.Wall] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "water.png"), true);
-            landSprites[(int)MapTile.Water] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "stairsdown.png"), true);
-            landSprites[(int)MapTile.StairsDown] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "stairsup.png"), true);
-            landSprites[(int)MapTile.StairsUp] = sprite;
-            sprite = renderer.CreateSprite(Path.Combine(textureFolder, "dungeon.png"), true);
-            landSprites[(int)MapTile.Dungeon] = sprite;
+            landSprites[(int)MapTile.Empty] = renderer.CreateSprite(Path.Combine(textureFolder, "empty.png"), true);
+            landSprites[(int)MapTile.Grass] = renderer.CreateSprite(Path.Combine(textureFolder, "grass.png"), true);
+            landSprites[(int)MapTile.Rock] = renderer.CreateSprite(Path.Combine(textureFolder, "rock.png"), true);
+            landSprites[(int)MapTile.Snow] = renderer.CreateSprite(Path.Combine(textureFolder, "snow.png"), true);
+            landSprites[(int)MapTile.Wall] = renderer.CreateSprite(Path.Combine(textureFolder, "wall.png"), true);
+            landSprites[(int)MapTile.Water] = renderer.CreateSprite(Path.Combine(textureFolder, "water.png"), true);
+            landSprites[(int)MapTile.StairsDown] = renderer.CreateSprite(Path.Combine(textureFolder, "stairsdown.png"), true);
+            landSprites[(int)MapTile.StairsUp] = renderer.CreateSprite(Path.Combine(textureFolder, "stairsup.png"), true);
+            landSprites[(int)MapTile.Dungeon] = renderer.CreateSprite(Path.Combine(textureFolder, "dungeon.png"), true);
 
             // Load and build shaders.
             string shaderFile = Path.Combine(folder, @"Shaders/terrain.fx");

@@ -1384,8 +1384,6 @@ namespace Solnevex.Dravezo
                             // slot 1 as per-instance data for the offsets to apply.
                             device.ImmediateContext.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(spriteVertexBuffer, TerrainVertex.Size, 0), new VertexBufferBinding(instanceBuffer, 12, 0));
 
-                            colourData = lightingBuffer;
-
                             using (SlimDX.DataStream colourBuffer = new DataStream(Marshal.SizeOf(colourData), true, true))
                             {
                                 colourBuffer.Write<ColourBuffer>(colourData);
@@ -2003,8 +2001,6 @@ namespace Solnevex.Dravezo
                 device.ImmediateContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
                 device.ImmediateContext.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(spriteVertexBuffer, TextureVertex.Size, 0));
 
-                colourData = unlitBuffer;
-
                 using (SlimDX.DataStream colourBuffer = new DataStream(Marshal.SizeOf(colourData), true, true))
                 {
                     colourBuffer.Write<ColourBuffer>(colourData);
@@ -2167,8 +2163,7 @@ namespace Solnevex.Dravezo
             {
                 foreach (int index in indices)
                 {
-                    uint tri = (uint)index;
-                    indexData.Write(tri);
+                    indexData.Write((uint)index);
                 }
 
                 indexData.Position = 0;
